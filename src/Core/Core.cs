@@ -308,7 +308,8 @@ internal static class Native
     // access rights
     public const uint ProcessQueryLimited = 0x1000, ProcessQueryInformation = 0x0400,
         ProcessVmRead = 0x0010, ProcessTerminate = 0x0001, ProcessSuspendResume = 0x0800,
-        ProcessSetInformation = 0x0200, ThreadQueryInformation = 0x0040;
+        ProcessSetInformation = 0x0200, ThreadQueryInformation = 0x0040,
+        ProcessSetQuota = 0x0100;
     /// <summary>
     /// Memory state, type and page-protection values in the form the Win32 memory query reports
     /// them.
@@ -317,6 +318,14 @@ internal static class Native
         PageNoAccess = 0x01, PageExecute = 0x10, PageExecuteRead = 0x20,
         PageExecuteReadWrite = 0x40, PageExecuteWriteCopy = 0x80, PageGuard = 0x100;
     public const uint ProcessDupHandle = 0x0040;
+    public const uint MemFree = 0x10000, MemMapped = 0x40000;
+    public const int SystemHandleInformationEx = 64;
+    public const uint DuplicateSameAccess = 0x2;
+    /// <summary>
+    /// Service manager right, service type and state values for the service enumeration.
+    /// </summary>
+    public const uint ScManagerEnumerateService = 0x0004, ServiceWin32 = 0x30, ServiceStateAll = 0x3,
+        ServiceStopped = 1, ServiceRunning = 4, ServicePaused = 7;
 
     /// <summary>
     /// Sequential layout with nint fields follows the native region record at the pointer size of
@@ -351,6 +360,8 @@ internal static class Native
     public static extern int NtMapViewOfSection(nint section, nint process, ref nint baseAddress,
         nint zeroBits, nint commitSize, nint sectionOffset, ref nint viewSize,
         int inherit, uint allocationType, uint protect);
+    [DllImport("ntdll.dll")]
+    public static extern int NtUnmapViewOfSection(nint process, nint baseAddress);
 
     /// <summary>
     /// Length and MaximumLength count bytes, not characters.
@@ -398,6 +409,9 @@ internal static class Native
     public static extern unsafe int GetMappedFileNameW(nint process, nint address, char* buffer, int size);
     [DllImport("user32.dll")]
     public static extern uint GetWindowThreadProcessId(nint window, out uint pid);
+    public delegate bool EnumWindowsProc(nint window, nint param);
+    [DllImport("user32.dll")]
+    public static extern bool EnumWindows(EnumWindowsProc callback, nint param);
 
     [DllImport("iphlpapi.dll")]
     public static extern unsafe int GetExtendedTcpTable(byte* table, ref int size, bool order,

@@ -50,7 +50,7 @@ public static class Inspector
     public static unsafe List<MemoryItem> Memory(int pid)
     {
         var items = new List<MemoryItem>();
-        var proc = Native.OpenProcess(Native.PROCESS_QUERY_INFORMATION | Native.PROCESS_VM_READ, false, pid);
+        var proc = Native.OpenProcess(Native.ProcessQueryInformation | Native.ProcessVmRead, false, pid);
         if (proc == 0) return items;
         try
         {
@@ -62,13 +62,13 @@ public static class Inspector
                 if (Native.VirtualQueryEx(proc, address, out var info, sizeof(Native.MemoryBasicInformation)) == 0)
                     break;
                 // Free regions are left out of the output but still advance the walk.
-                if (info.State != Native.MEM_FREE)
+                if (info.State != Native.MemFree)
                 {
-                    var type = info.Type == Native.MEM_IMAGE ? "Image" :
-                               info.Type == Native.MEM_MAPPED ? "Mapped" :
-                               info.Type == Native.MEM_PRIVATE ? "Private" : "";
+                    var type = info.Type == Native.MemImage ? "Image" :
+                               info.Type == Native.MemMapped ? "Mapped" :
+                               info.Type == Native.MemPrivate ? "Private" : "";
                     // Only image and mapped regions are asked for a backing file name.
-                    var mappedName = (info.Type == Native.MEM_IMAGE || info.Type == Native.MEM_MAPPED)
+                    var mappedName = (info.Type == Native.MemImage || info.Type == Native.MemMapped)
                         ? Native.MappedName(proc, info.BaseAddress) ?? ""
                         : "";
                     var mapped = Path.GetFileName(mappedName);
@@ -77,9 +77,9 @@ public static class Inspector
                     items.Add(new MemoryItem(
                         "0x" + info.BaseAddress.ToString("X"),
                         Format.Bytes((long)info.RegionSize),
-                        info.State == Native.MEM_COMMIT ? "Commit" : "Reserve",
+                        info.State == Native.MemCommit ? "Commit" : "Reserve",
                         type,
-                        info.State == Native.MEM_COMMIT ? Protection(info.Protect) : "",
+                        info.State == Native.MemCommit ? Protection(info.Protect) : "",
                         mapped));
                 }
                 // The next region starts right after this one: base 0x10000 with size 0x3000 gives
@@ -101,7 +101,7 @@ public static class Inspector
     {
         var result = new List<Pair>();
         currentDirectory = "";
-        var proc = Native.OpenProcess(Native.PROCESS_QUERY_INFORMATION | Native.PROCESS_VM_READ, false, pid);
+        var proc = Native.OpenProcess(Native.ProcessQueryInformation | Native.ProcessVmRead, false, pid);
         if (proc == 0) return result;
         try
         {
@@ -217,7 +217,7 @@ public static class Inspector
             {
                 // Duplicating needs a handle to the target. If OpenProcess fails, the handles are
                 // still listed with no name and "Type N" as the type.
-                var proc = Native.OpenProcess(Native.PROCESS_DUP_HANDLE, false, pid);
+                var proc = Native.OpenProcess(Native.ProcessDupHandle, false, pid);
                 try
                 {
                     // Layout: the count is at offset 0 and entries start at offset 16, 40 bytes
@@ -236,7 +236,7 @@ public static class Inspector
                         var typeIndex = *(ushort*)(entry + 30);
                         typeNames.TryGetValue(typeIndex, out var typeName);
                         var name = "";
-                        if (proc != 0 && Native.DuplicateHandle(proc, handleValue, Native.GetCurrentProcess(), out var dup, 0, false, Native.DUPLICATE_SAME_ACCESS))
+                        if (proc != 0 && Native.DuplicateHandle(proc, handleValue, Native.GetCurrentProcess(), out var dup, 0, false, Native.DuplicateSameAccess))
                         {
                             // The first successfully duplicated handle of each type index fixes
                             // its cached name, even "" after a failed query. Earlier rows of that
@@ -266,14 +266,14 @@ public static class Inspector
     {
         var items = new List<ServiceItem>();
         // Only enumeration rights on the local service manager are requested.
-        var scm = Native.OpenSCManagerW(null, null, Native.SC_MANAGER_ENUMERATE_SERVICE);
+        var scm = Native.OpenSCManagerW(null, null, Native.ScManagerEnumerateService);
         if (scm == 0) return items;
         try
         {
             int resume = 0, needed = 0, count = 0;
             // Probe the required buffer size.
-            Native.EnumServicesStatusExW(scm, 0, Native.SERVICE_WIN32,
-                Native.SERVICE_STATE_ALL, null, 0, out needed, out count, ref resume, null);
+            Native.EnumServicesStatusExW(scm, 0, Native.ServiceWin32,
+                Native.ServiceStateAll, null, 0, out needed, out count, ref resume, null);
             // The first call, with a null buffer, only reports the needed byte count. The 4 KiB
             // extra allows for growth before the second call; if the list grew more, that call
             // fails and an empty list is returned.
@@ -283,7 +283,7 @@ public static class Inspector
             {
                 // Resume is reset so the real enumeration starts from the first service.
                 resume = 0;
-                if (!Native.EnumServicesStatusExW(scm, 0, Native.SERVICE_WIN32, Native.SERVICE_STATE_ALL,
+                if (!Native.EnumServicesStatusExW(scm, 0, Native.ServiceWin32, Native.ServiceStateAll,
                         p, buffer.Length, out needed, out count, ref resume, null))
                     return items;
                 for (var i = 0; i < count; i++)
@@ -300,9 +300,9 @@ public static class Inspector
                     // "Pending".
                     var state = *(uint*)(entry + 20) switch
                     {
-                        Native.SERVICE_RUNNING => "Running",
-                        Native.SERVICE_STOPPED => "Stopped",
-                        Native.SERVICE_PAUSED => "Paused",
+                        Native.ServiceRunning => "Running",
+                        Native.ServiceStopped => "Stopped",
+                        Native.ServicePaused => "Paused",
                         _ => "Pending"
                     };
                     items.Add(new ServiceItem(name, display, state));
