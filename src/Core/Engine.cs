@@ -208,7 +208,7 @@ public static unsafe class Engine
         try
         {
             using (var stream = File.Create(file))
-                ok = With(pid, Native.ProcessQueryInformation | Native.ProcessVmRead, process =>
+                ok = With(pid, Native.ProcessQueryInformation | Native.ProcessVmRead | Native.ProcessDupHandle, process =>
                     Native.MiniDumpWriteDump(process, pid, stream.SafeFileHandle.DangerousGetHandle(), full ? 2 | 4 : 4, 0, 0, 0));
             if (!ok) File.Delete(file);
         }

@@ -171,10 +171,14 @@ public static unsafe class Shield
         {
             var name = stackalloc char[256];
             var data = stackalloc byte[2048];
-            for (var i = 0; ; i++)
+            // 259 is ERROR_NO_MORE_ITEMS; a value that fails on its own, such as one too long, is
+            // skipped.
+            for (var i = 0; i < 10000; i++)
             {
                 int nameLength = 256, dataLength = 2046;
-                if (Native.RegEnumValueW(key, i, name, ref nameLength, 0, out var type, data, ref dataLength) != 0) break;
+                var result = Native.RegEnumValueW(key, i, name, ref nameLength, 0, out var type, data, ref dataLength);
+                if (result == 259) break;
+                if (result != 0) continue;
                 if (type == 4 && dataLength >= 4) numbers.Add(*(int*)data);
                 else if (type == 1 && dataLength >= 2) texts.Add(new string((char*)data, 0, dataLength / 2).TrimEnd('\0'));
             }
