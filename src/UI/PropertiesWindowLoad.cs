@@ -23,12 +23,13 @@ public sealed partial class PropertiesWindow {
             try { started = proc.StartTime.ToString("yyyy-MM-dd HH:mm:ss"); } catch { }
             try { foreach (ProcessModule m in proc.Modules) modules.Add(new ModuleItem(m.ModuleName, "0x" + m.BaseAddress.ToString("X"), Format.Bytes(m.ModuleMemorySize), m.FileName)); } catch { }
             try { foreach (ProcessThread t in proc.Threads) {
-                string state = "", cpu = "", priority = "";
+                string state = "", cpu = "", priority = "", start = "";
                 // A waiting thread shows its reason, such as "Wait: UserRequest"; if these reads
-                // fail the thread is still listed with blank state, priority and CPU time.
+                // fail the thread is still listed with blank start address, state, priority and CPU time.
+                try { start = "0x" + t.StartAddress.ToString("X"); } catch { }
                 try { state = t.ThreadState == System.Diagnostics.ThreadState.Wait ? "Wait: " + t.WaitReason : t.ThreadState.ToString();
                     priority = t.CurrentPriority.ToString(); cpu = t.TotalProcessorTime.ToString(@"hh\:mm\:ss\.ff"); } catch { }
-                threads.Add(new ThreadItem(t.Id, "0x" + t.StartAddress.ToString("X"), state, priority, cpu));
+                threads.Add(new ThreadItem(t.Id, start, state, priority, cpu));
             } } catch { }
         } catch { }
         List<Pair> environment = Inspector.EnvironmentOf(pid, out string directory);
