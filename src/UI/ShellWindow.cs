@@ -48,8 +48,8 @@ public class ShellWindow : Window {
         root.RowDefinitions.Add(new RowDefinition());
         root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(44) });
 
-        Grid title_bar = new();
-        title_bar.Children.Add(new TextBlock {
+        Grid titleBar = new();
+        titleBar.Children.Add(new TextBlock {
             Text = title, Margin = new Thickness(16, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
             FontFamily = Res<FontFamily>("UiLight"), FontSize = 14, Foreground = Res<Brush>("Silver")
         });
@@ -59,16 +59,16 @@ public class ShellWindow : Window {
         // marked hit-testable to receive them.
         WindowChrome.SetIsHitTestVisibleInChrome(close, true);
         close.Click += (_, _) => Close();
-        title_bar.Children.Add(close);
-        root.Children.Add(title_bar);
+        titleBar.Children.Add(close);
+        root.Children.Add(titleBar);
 
         Grid.SetRow(content, 1);
         root.Children.Add(content);
 
-        var footer_border = new Border { BorderBrush = Res<Brush>("Line"), BorderThickness = new Thickness(0, 1, 0, 0), Child = Footer };
+        var footerBorder = new Border { BorderBrush = Res<Brush>("Line"), BorderThickness = new Thickness(0, 1, 0, 0), Child = Footer };
         Footer.VerticalAlignment = VerticalAlignment.Center;
-        Grid.SetRow(footer_border, 2);
-        root.Children.Add(footer_border);
+        Grid.SetRow(footerBorder, 2);
+        root.Children.Add(footerBorder);
 
         Content = new Border { BorderBrush = Res<Brush>("Line2"), BorderThickness = new Thickness(1), Child = root };
     }
