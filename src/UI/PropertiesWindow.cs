@@ -77,7 +77,7 @@ public sealed partial class PropertiesWindow : ShellWindow {
 
     internal static DataGrid Table(IEnumerable items, params string[] columns) {
         DataGrid g = new();
-        g.Style = Res<Style>("D7Grid");
+        g.Style = Res<Style>("DarkGrid");
         g.ItemsSource = items;
         foreach (string col in columns) {
             // Each spec is binding path, header, width and cell style joined by colons, as in
