@@ -43,7 +43,7 @@ public static class Inspector
             0x80 => "WCX",
             _ => ""
         };
-        if ((protect & 0x100) != 0) s += "+G";
+        if ((protect & Native.PageGuard) != 0) s += "+G";
         return s;
     }
 
@@ -76,7 +76,7 @@ public static class Inspector
                     // empty string.
                     items.Add(new MemoryItem(
                         "0x" + info.BaseAddress.ToString("X"),
-                        Format.Bytes((long)info.RegionSize),
+                        Format.Bytes(info.RegionSize),
                         info.State == Native.MemCommit ? "Commit" : "Reserve",
                         type,
                         info.State == Native.MemCommit ? Protection(info.Protect) : "",
@@ -85,7 +85,7 @@ public static class Inspector
                 // The next region starts right after this one: base 0x10000 with size 0x3000 gives
                 // 0x13000. If the sum does not move forward, as on wrap-around at the top of the
                 // address space, the loop stops.
-                var next = info.BaseAddress + (nint)info.RegionSize;
+                var next = info.BaseAddress + info.RegionSize;
                 if (next <= address) break;
                 address = next;
             }
@@ -130,7 +130,7 @@ public static class Inspector
                     var chars = new char[curDir.Length / 2];
                     fixed (char* dest = chars)
                     {
-                        if (Native.ReadProcessMemory(proc, curDir.Buffer, dest, (nint)(uint)curDir.Length, out _))
+                        if (Native.ReadProcessMemory(proc, curDir.Buffer, dest, curDir.Length, out _))
                             currentDirectory = new string(chars);
                     }
                 }
