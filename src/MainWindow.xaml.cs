@@ -102,7 +102,7 @@ public partial class MainWindow : Window
         // filtering is not live, so Search_TextChanged calls Refresh.
         _processView = new ListCollectionView(_rows) { Filter = FilterProcess, IsLiveSorting = true };
         _processView.LiveSortingProperties.Add(nameof(ProcRow.TreeOrder));
-        _processView.SortDescriptions.Add(new SortDescription(nameof(ProcRow.TreeOrder), System.ComponentModel.ListSortDirection.Ascending));
+        _processView.SortDescriptions.Add(new SortDescription(nameof(ProcRow.TreeOrder), ListSortDirection.Ascending));
         ProcessGrid.ItemsSource = _processView;
 
         // Shows only rows whose read plus write rate is above zero, re-filtered live as those
@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         disk.LiveFilteringProperties.Add(nameof(ProcRow.ReadRate));
         disk.LiveFilteringProperties.Add(nameof(ProcRow.WriteRate));
         disk.LiveSortingProperties.Add(nameof(ProcRow.IoRate));
-        disk.SortDescriptions.Add(new SortDescription(nameof(ProcRow.IoRate), System.ComponentModel.ListSortDirection.Descending));
+        disk.SortDescriptions.Add(new SortDescription(nameof(ProcRow.IoRate), ListSortDirection.Descending));
         DiskGrid.ItemsSource = disk;
 
         // Shows only rows with some threat bit set, highest severity first, updated live as
@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         var threats = new ListCollectionView(_rows) { Filter = o => o is ProcRow r && r.Threats != 0, IsLiveFiltering = true, IsLiveSorting = true };
         threats.LiveFilteringProperties.Add(nameof(ProcRow.Threats));
         threats.LiveSortingProperties.Add(nameof(ProcRow.Severity));
-        threats.SortDescriptions.Add(new SortDescription(nameof(ProcRow.Severity), System.ComponentModel.ListSortDirection.Descending));
+        threats.SortDescriptions.Add(new SortDescription(nameof(ProcRow.Severity), ListSortDirection.Descending));
         ThreatGrid.ItemsSource = threats;
 
         NetworkGrid.ItemsSource = _net;
@@ -509,7 +509,7 @@ public partial class MainWindow : Window
     {
         // Only double-clicks inside a data row open properties; headers and empty space are
         // ignored.
-        if ((e.OriginalSource as DependencyObject) is DependencyObject d &&
+        if (e.OriginalSource is DependencyObject d &&
             ItemsControl.ContainerFromElement((DataGrid)sender, d) is DataGridRow)
             Properties_Click(sender, null!);
     }
