@@ -187,11 +187,11 @@ public partial class MainWindow : Window
                 if (configPass) Shield.RefreshR77Config();
                 var snap = Engine.Snapshot();
                 var conns = Engine.Connections();
-                Dictionary<int, string>? desktopPids = null;
+                Dictionary<int, string>? hiddenPids = null;
                 // The PID set comes from this same snapshot; on other passes the result stays null
                 // and ApplyHidden is skipped, leaving the streak counts untouched.
-                if (hiddenPass) desktopPids = Shield.FindHidden(snap.Select(s => s.Pid).ToHashSet(), conns);
-                return (snap, conns, desktopPids);
+                if (hiddenPass) hiddenPids = Shield.FindHidden(snap.Select(s => s.Pid).ToHashSet(), conns);
+                return (snap, conns, hiddenPids);
             });
 
             ApplySnapshot(snapshot);
@@ -525,8 +525,7 @@ public partial class MainWindow : Window
         if (Selected() is not { } row) return;
         if (sender is not MenuItem { Tag: string tag }) return;
         // The Tag string is passed to SetPriority as an unsigned number, unchanged.
-        var flag = uint.Parse(tag);
-        if (!Engine.SetPriority(row.Pid, flag))
+        if (!Engine.SetPriority(row.Pid, uint.Parse(tag)))
             MessageBox.Show(this, "Unable to change priority. Access denied or the process is protected.", "InspectProcess", MessageBoxButton.OK, MessageBoxImage.Error);
     }
 
